@@ -53,6 +53,7 @@ namespace DCMainBoard
         private UploadUBootImage _ubootImage;
         private EnterBootloadMode _bootloadMode;
         private EraseChip _eraseChip;
+        private UploadAM3352Image _uploadAM3352Image;
         private TftpUploadMLO _tftpMLO;
         private TftpUploadUBoot _tftpUBoot;
         private TftpUploadAM335x_evm _tftpAM335x_evm;
@@ -166,11 +167,13 @@ namespace DCMainBoard
             if (targetBoard == "DCM")
             {
                 // Setting SelectedIndex raises optProcedureItem_SelectedIndexChanged only when the
-                // index actually changes, and that handler reads the board already selected here.
+                // index actually changes, and then before the board's list is loaded, so the
+                // handler is called again once the list is in.
                 optProcedureItem.SelectedIndex = 0;
                 optProcedureItem.Enabled = true;
                 _isAllowDirEmpty = false;
                 InitializeDCMTestItem();
+                optProcedureItem_SelectedIndexChanged(sender, e);
             }
             else if (targetBoard == "CCS")
             {
@@ -178,6 +181,7 @@ namespace DCMainBoard
                 optProcedureItem.Enabled = true;
                 _isAllowDirEmpty = false;
                 InitializeCCSTestItem();
+                optProcedureItem_SelectedIndexChanged(sender, e);
             }
             else if (targetBoard == "CHAdeMO")
             {
@@ -451,7 +455,7 @@ namespace DCMainBoard
         /// <summary>
         /// Handlers are attached only after each initial SelectedIndex is set, so startup
         /// selections fire no handlers. The port starts closed, and the DCM list is loaded by the
-        /// explicit call below with no procedure flags applied.
+        /// explicit calls below with the "P &amp; T" procedure applied.
         /// </summary>
         private void InitializeCustom()
         {
@@ -509,6 +513,7 @@ namespace DCMainBoard
             _ubootImage = new UploadUBootImage();
             _bootloadMode = new EnterBootloadMode();
             _eraseChip = new EraseChip();
+            _uploadAM3352Image = new UploadAM3352Image();
             _tftpMLO = new TftpUploadMLO();
             _tftpUBoot = new TftpUploadUBoot();
             _tftpAM335x_evm = new TftpUploadAM335x_evm();
@@ -542,6 +547,7 @@ namespace DCMainBoard
             _CHAdeMOTestItem = false;
             _FanBoardItem = false;
             InitializeDCMTestItem();
+            InitializeDCMProgramTestProcedure();
 
             _testResultForm = new TestResultForm();
             _server = new TFTPServer();
@@ -672,6 +678,7 @@ namespace DCMainBoard
                 testProcedureView.AddTestProcedure(_ubootImage);
                 testProcedureView.AddTestProcedure(_bootloadMode);
                 testProcedureView.AddTestProcedure(_eraseChip);                 //write nand from (UART)
+                testProcedureView.AddTestProcedure(_uploadAM3352Image);         //whole package, instead of the TFTP steps
                 testProcedureView.AddTestProcedure(_tftpMLO);
                 testProcedureView.AddTestProcedure(_tftpUBoot);
                 testProcedureView.AddTestProcedure(_tftpAM335x_evm);
@@ -780,6 +787,7 @@ namespace DCMainBoard
             testProcedureView.GvTestProcedureSetAllowExecute(_ubootImage.Name, true);
             testProcedureView.GvTestProcedureSetAllowExecute(_bootloadMode.Name, true);
             testProcedureView.GvTestProcedureSetAllowExecute(_eraseChip.Name, true);
+            testProcedureView.GvTestProcedureSetAllowExecute(_uploadAM3352Image.Name, false);
             testProcedureView.GvTestProcedureSetAllowExecute(_tftpMLO.Name, true);
             testProcedureView.GvTestProcedureSetAllowExecute(_tftpUBoot.Name, true);
             testProcedureView.GvTestProcedureSetAllowExecute(_tftpAM335x_evm.Name, true);
@@ -807,6 +815,7 @@ namespace DCMainBoard
             testProcedureView.GvTestProcedureSetAllowExecute(_ubootImage.Name, true);
             testProcedureView.GvTestProcedureSetAllowExecute(_bootloadMode.Name, true);
             testProcedureView.GvTestProcedureSetAllowExecute(_eraseChip.Name, true);
+            testProcedureView.GvTestProcedureSetAllowExecute(_uploadAM3352Image.Name, false);
             testProcedureView.GvTestProcedureSetAllowExecute(_tftpMLO.Name, true);
             testProcedureView.GvTestProcedureSetAllowExecute(_tftpUBoot.Name, true);
             testProcedureView.GvTestProcedureSetAllowExecute(_tftpAM335x_evm.Name, true);
@@ -834,6 +843,7 @@ namespace DCMainBoard
             testProcedureView.GvTestProcedureSetAllowExecute(_ubootImage.Name, false);
             testProcedureView.GvTestProcedureSetAllowExecute(_bootloadMode.Name, false);
             testProcedureView.GvTestProcedureSetAllowExecute(_eraseChip.Name, false);
+            testProcedureView.GvTestProcedureSetAllowExecute(_uploadAM3352Image.Name, false);
             testProcedureView.GvTestProcedureSetAllowExecute(_tftpMLO.Name, false);
             testProcedureView.GvTestProcedureSetAllowExecute(_tftpUBoot.Name, false);
             testProcedureView.GvTestProcedureSetAllowExecute(_tftpAM335x_evm.Name, false);

@@ -227,7 +227,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
 
         private bool CheckConnection()
         {
-            System.Net.IPAddress ipAddress = System.Net.IPAddress.Parse("192.168.1.10");
+            System.Net.IPAddress ipAddress = System.Net.IPAddress.Parse(Configuration.BoardAddress.Ethernet0);
             Ping pingSender = new Ping();
             // A 50 ms timeout per ping. Any status other than Success counts as a failure.
             PingReply reply = pingSender.Send(ipAddress, 50);

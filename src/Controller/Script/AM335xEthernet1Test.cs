@@ -210,7 +210,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
 
         private bool CheckConnection()
         {
-            System.Net.IPAddress ipAddress = System.Net.IPAddress.Parse("192.168.1.20");
+            System.Net.IPAddress ipAddress = System.Net.IPAddress.Parse(Configuration.BoardAddress.Ethernet1);
             Ping pingSender = new Ping();
             // Single ping with a 50 ms timeout. Retries come from StepOver.
             PingReply reply = pingSender.Send(ipAddress, 50);

@@ -192,7 +192,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
 
         private bool CheckConnection()
         {
-            IPAddress ipAddr = IPAddress.Parse("192.168.1.10");
+            IPAddress ipAddr = IPAddress.Parse(Configuration.BoardAddress.Ethernet0);
             Ping pingSender = new Ping();
             // Each attempt waits at most 50 ms for a reply.
             PingReply reply = pingSender.Send(ipAddr, 50);  // Wait 50 millisecond

@@ -1,0 +1,12 @@
+namespace MELSAVEL.CSU3.FCT.Controller.TFTP
+{
+    public enum TFTPState
+    {
+        Init,
+        Receiving,
+        Transmitting,
+        Finished,
+        Error,
+        Cancelling,
+    }
+}
