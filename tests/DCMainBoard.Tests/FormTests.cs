@@ -81,7 +81,6 @@ namespace DCMainBoard.Tests
             OnUiThread(form =>
             {
                 var box = Control<ComboBox>(form, "optComName");
-                AnswerDialogs(form);
                 ChoosePort(box, Path.Combine(_folder, "no-such-tty"));
                 Assert.Equal("OFF", box.SelectedItem);
                 Assert.Single(_dialogs, "MessageBoxForm");
@@ -197,7 +196,6 @@ namespace DCMainBoard.Tests
                 terminal.Text = "old run";
                 var logs = Logs();
 
-                AnswerDialogs(form);
                 Control<Button>(form, "btnRun").PerformClick();
                 Assert.Equal(0, port.BytesToRead);
                 Assert.Equal("", terminal.Text);
@@ -222,7 +220,6 @@ namespace DCMainBoard.Tests
                 PickFolder(form, _folder);
                 var logs = Logs();
 
-                AnswerDialogs(form);
                 Control<Button>(form, "btnRun").PerformClick();
                 Assert.True(Pump(() => _dialogs.Count > 0, 5000));
 
@@ -252,7 +249,6 @@ namespace DCMainBoard.Tests
                 var logs = Logs();
                 var run = Control<Button>(form, "btnRun");
 
-                AnswerDialogs(form);
                 run.PerformClick();
                 Assert.Equal("Stop Test Procedure", run.Text);
                 Assert.True(Pump(() => Field<IScript>(form, "_script") != null, 2000));
@@ -317,15 +313,15 @@ namespace DCMainBoard.Tests
         }
 
         /// <summary>
-        /// Answers every dialog the form opens: the result dialog's text, or the dialog's type, is
-        /// kept in _dialogs.
+        /// Answers the result dialog and message boxes: the result dialog's text, or the dialog's
+        /// type, is kept in _dialogs.
         /// </summary>
-        private void AnswerDialogs(Form1 form)
+        private void AnswerDialogs()
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (sender, e) =>
             {
-                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible).ToArray())
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Visible && (f is TestResultForm || f.GetType().Name == "MessageBoxForm")).ToArray())
                 {
                     _dialogs.Add(dialog is TestResultForm ? dialog.Controls[0].Text : dialog.GetType().Name);
                     dialog.Close();
@@ -417,7 +413,7 @@ namespace DCMainBoard.Tests
             return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
-        private static void OnUiThread(Action<Form1> body)
+        private void OnUiThread(Action<Form1> body)
         {
             ExceptionDispatchInfo error = null;
             var thread = new Thread(() =>
@@ -428,6 +424,7 @@ namespace DCMainBoard.Tests
                     {
                         form.Show();
                         SynchronizationContext.SetSynchronizationContext(new UiContext());
+                        AnswerDialogs();
                         try
                         {
                             body(form);
