@@ -701,7 +701,8 @@ namespace DCMainBoard
         }
 
         /// <summary>
-        /// Same as DCM but without _tftpFactory. The CCS procedure methods never touch that step.
+        /// Same as DCM but without _uploadAM3352Image and _tftpFactory. The CCS procedure methods
+        /// never touch those steps.
         /// </summary>
         private void InitializeCCSTestItem()
         {
@@ -782,7 +783,7 @@ namespace DCMainBoard
         /**DCM Item***/
         private void InitializeDCMProgramTestProcedure()
         {
-            // "P & T" enables every step of the DCM list.
+            // "P & T" enables every step of the DCM list except "TI AM3352 image", which stays off.
             testProcedureView.GvTestProcedureSetAllowExecute(_ubootSpl.Name, true);
             testProcedureView.GvTestProcedureSetAllowExecute(_ubootImage.Name, true);
             testProcedureView.GvTestProcedureSetAllowExecute(_bootloadMode.Name, true);
@@ -865,7 +866,8 @@ namespace DCMainBoard
         /**CCS Item***/
         private void InitializeCCSProgramTestProcedure()
         {
-            // Mirrors the DCM methods for the CCS list, which has no _tftpFactory.
+            // Mirrors the DCM methods for the CCS list, which has no _uploadAM3352Image and no
+            // _tftpFactory.
             testProcedureView.GvTestProcedureSetAllowExecute(_ubootSpl.Name, true);
             testProcedureView.GvTestProcedureSetAllowExecute(_ubootImage.Name, true);
             testProcedureView.GvTestProcedureSetAllowExecute(_bootloadMode.Name, true);

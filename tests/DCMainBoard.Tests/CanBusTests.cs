@@ -33,13 +33,22 @@ namespace DCMainBoard.Tests
                 Assert.Equal(ScriptResult.NextStep, step.StepOver());
                 Assert.Equal("./PCBATester -b\n", sent[1]);
 
-                // ID 0x18FF50E5, extended data frame, 3 data bytes
-                var frame = new byte[] { 0xE5, 0x50, 0xFF, 0x18, 1, 0, 3, 0x11, 0x22, 0x33 };
-                board.Send(frame, frame.Length, new IPEndPoint(IPAddress.Loopback, 25001));
+                // A standard frame, which is not answered, then two extended data frames
+                // (ID 0x18FF50E5, 3 data bytes), which are each answered.
+                var frames = new[]
+                {
+                    new byte[] { 0x23, 0x01, 0, 0, 0, 0, 1, 0x44 },
+                    new byte[] { 0xE5, 0x50, 0xFF, 0x18, 1, 0, 3, 0x11, 0x22, 0x33 },
+                    new byte[] { 0xE5, 0x50, 0xFF, 0x18, 1, 0, 3, 0x55, 0x66, 0x77 },
+                };
+                foreach (var frame in frames) board.Send(frame, frame.Length, new IPEndPoint(IPAddress.Loopback, 25001));
                 System.Threading.Thread.Sleep(100);
-                Assert.Equal(ScriptResult.NextStep, step.StepOver());
                 var remote = new IPEndPoint(IPAddress.Any, 0);
-                Assert.Equal(frame, board.Receive(ref remote));
+                for (var i = 1; i < frames.Length; i++)
+                {
+                    Assert.Equal(ScriptResult.NextStep, step.StepOver());
+                    Assert.Equal(frames[i], board.Receive(ref remote));
+                }
 
                 step.PushReceivedData(Encoding.ASCII.GetBytes(verdict + "\n"));
                 Assert.Equal(expected, step.StepOver());

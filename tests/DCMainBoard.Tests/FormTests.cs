@@ -50,6 +50,7 @@ namespace DCMainBoard.Tests
                 Assert.Equal("P & T", Control<ComboBox>(form, "optProcedureItem").SelectedItem);
                 Assert.Equal("OFF", Control<ComboBox>(form, "optComName").SelectedItem);
                 Assert.False(Control<Button>(form, "btnRun").Enabled);
+                AssertTicked(form, "P & T");
             });
         }
 
@@ -180,6 +181,10 @@ namespace DCMainBoard.Tests
             });
         }
 
+        /// <summary>
+        /// The CHAdeMO step runs to PASS with the pty's far side playing the board: the banner,
+        /// an echo of each typed byte, then the self-test result.
+        /// </summary>
         [Fact]
         public void Run_DropsOldInputClearsTheTerminalAndPassesWhenEveryStepFinishes()
         {
@@ -187,8 +192,7 @@ namespace DCMainBoard.Tests
             OnUiThread(form =>
             {
                 ChoosePort(Control<ComboBox>(form, "optComName"), tty);
-                Control<ComboBox>(form, "optTargetBoard").SelectedItem = "Fan";
-                Field<DataGridView>(Control<TestProcedureView>(form, "testProcedureView"), "gvTestProcedure").Rows[0].Cells[2].Value = false;
+                Control<ComboBox>(form, "optTargetBoard").SelectedItem = "CHAdeMO";
                 var port = Field<SerialPort>(form, "_serialPort");
                 File.WriteAllText(tty.Replace("tty", "board"), "old output");
                 Assert.True(Pump(() => port.BytesToRead > 0, 2000));
@@ -199,8 +203,22 @@ namespace DCMainBoard.Tests
                 Control<Button>(form, "btnRun").PerformClick();
                 Assert.Equal(0, port.BytesToRead);
                 Assert.Equal("", terminal.Text);
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    var board = tty.Replace("tty", "board");
+                    using (var typing = new FileStream(board, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    {
+                        // The banner goes out once the step waits for it.
+                        Thread.Sleep(500);
+                        Say(board, port, "AP-FIRMWARE VER 1.02\r\n");
+                        int typed;
+                        while ((typed = typing.ReadByte()) != '\n') Say(board, port, ((char)typed).ToString());
+                        Say(board, port, "\r\nSelf Test Done\r\n");
+                    }
+                });
 
                 Assert.True(Pump(() => _dialogs.Count > 0, 5000));
+                Assert.Contains("Self Test Done", terminal.Text);
                 Assert.Equal(new[] { "PASS" }, _dialogs);
                 Assert.Equal(logs, Logs());
                 Assert.Equal("Run Test Procedure", Control<Button>(form, "btnRun").Text);
@@ -270,6 +288,20 @@ namespace DCMainBoard.Tests
                     && (procedure == "P & T" || (procedure == "Program" ? i <= startup : i >= startup));
                 Assert.True(expected == steps[i].AllowExecute, procedure + ": " + steps[i].Name);
             }
+        }
+
+        /// <summary>
+        /// Writes to the board's side of the pty and, as Windows' serial event thread does (Mono
+        /// raises no DataReceived), raises the port's DataReceived once the bytes are there.
+        /// </summary>
+        private static void Say(string board, SerialPort port, string text)
+        {
+            File.WriteAllText(board, text);
+            SpinWait.SpinUntil(() => port.BytesToRead >= text.Length, 2000);
+            var args = Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), BindingFlags.Instance | BindingFlags.NonPublic,
+                null, new object[] { SerialData.Chars }, null);
+            typeof(SerialPort).GetMethod("OnDataReceived", BindingFlags.Instance | BindingFlags.NonPublic, null,
+                new[] { typeof(SerialDataReceivedEventArgs) }, null).Invoke(port, new[] { args });
         }
 
         private static IScript[] Steps(Form1 form)

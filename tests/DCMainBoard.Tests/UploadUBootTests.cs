@@ -68,6 +68,21 @@ namespace DCMainBoard.Tests
             Assert.Equal("u-boot-spl.bin not found", message);
         }
 
+        [Fact]
+        public async Task UploadRefusedWhileTheLastTransferRunsTerminates()
+        {
+            File.WriteAllBytes(Path.Combine(_dir, "u-boot.img"), _file);
+            IScript step = new UploadUBootImage { TargetDir = _dir };
+            await Task.Run(() =>
+            {
+                // The first transfer waits for 'C' when the step is started again.
+                Assert.Equal(ScriptResult.NextStep, step.StepOver());
+                step.Initialize();
+                Assert.Equal(ScriptResult.Terminated, step.StepOver());
+                step.Stop();
+            });
+        }
+
         /// <summary>
         /// ACKs each packet from within TransmitData: the handlers wait for the answer before they
         /// hand a packet out.

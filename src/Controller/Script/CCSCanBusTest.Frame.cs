@@ -11,17 +11,16 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
         private CanFrame _boardFrame;
 
         /// <summary>
-        /// Reads what the adapter has received into _frameBuffer and keeps the board's test frame
-        /// when it is among them.
+        /// Takes frames from the adapter one at a time until the board's test frame, so frames
+        /// behind it stay in the adapter and each one is answered on a later call.
         /// </summary>
         private bool IsReceivedSpecificPacket()
         {
-            var count = ControlCANx86.VCI_Receive(DEVICE_TYPE, DEVICE_INDEX, CAN_INDEX, _frameBuffer, (uint)_frameBuffer.Length, 0);
-            for (var i = 0; i < count; i++)
+            while (ControlCANx86.VCI_Receive(DEVICE_TYPE, DEVICE_INDEX, CAN_INDEX, _frameBuffer, 1, 0) == 1)
             {
-                if (_frameBuffer[i].ExternFlag == 1 && _frameBuffer[i].RemoteFlag == 0)
+                if (_frameBuffer[0].ExternFlag == 1 && _frameBuffer[0].RemoteFlag == 0)
                 {
-                    _boardFrame = _frameBuffer[i];
+                    _boardFrame = _frameBuffer[0];
                     return true;
                 }
             }

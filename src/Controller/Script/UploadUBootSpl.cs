@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using MELSAVEL.CSU3.FCT.Controller.XModem;
 using MELSAVEL.CSU3.FCT.Controller.XModem.Mode;
@@ -11,17 +10,23 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
     /// </summary>
     public class UploadUBootSpl : ScriptBase, IScript
     {
-        enum OpState
+        #region Private Definition
+        private enum OpState
         {
             Initialization,
             Uploading,
             Finished,
             Terminated,
         }
+        #endregion
+
+        #region Private Data Members
         private OpState _state;
         private readonly object _stateLock = new object();
         private XModemProtocolHandler _handler;
+        #endregion
 
+        #region Constructor And Destructor
         public UploadUBootSpl()
         {
             AllowExecute = true;
@@ -33,7 +38,31 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
             _handler.StateUpdated += Handler_StateUpdated;
             Initialize();
         }
+        #endregion
 
+        #region Private Event Handler
+        /// <summary>
+        /// Raised on the handler's worker thread: Uploading when the first packet goes out, then
+        /// once with the final state.
+        /// </summary>
+        private void Handler_StateUpdated(XModemUploadState state)
+        {
+            if (state == XModemUploadState.Uploading)
+            {
+                return;
+            }
+            if (state == XModemUploadState.EOT)
+            {
+                ChangeProgressCallback(this, 100);
+                SetOpState(OpState.Finished);
+                return;
+            }
+            PostMessageCallback(this, state.ToString() + "\n", true);
+            SetOpState(OpState.Terminated);
+        }
+        #endregion
+
+        #region Public Method
         public void Initialize()
         {
             lock (_stateLock)
@@ -55,6 +84,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
             }
             switch (_state)
             {
+                #region Upload
                 case OpState.Initialization:
                     if (string.IsNullOrEmpty(TargetDir))
                     {
@@ -67,14 +97,25 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
                     }
                     _handler.OpenFile(TargetDir + @"\u-boot-spl.bin");
                     SetOpState(OpState.Uploading);
-                    _handler.Upload();
+                    // The handler refuses while the transfer of an earlier run is still ending.
+                    if (_handler.Upload() == false)
+                    {
+                        SetOpState(OpState.Terminated);
+                        return ScriptResult.Terminated;
+                    }
                     return ScriptResult.NextStep;
                 case OpState.Uploading:
                     return ScriptResult.NextStep;
+                #endregion
+
+                #region Final handler
                 case OpState.Finished:
                     return ScriptResult.Finished;
+                case OpState.Terminated:
+                    return ScriptResult.Terminated;
             }
             return ScriptResult.Terminated;
+            #endregion
         }
 
         public void Stop()
@@ -82,34 +123,22 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
             _handler.Stop();
             SetOpState(OpState.Terminated);
         }
+        #endregion
 
+        #region Private Methods
         /// <summary>
-        /// Raised on the handler's worker thread: Uploading when the first packet goes out, then
-        /// once with the final state.
+        /// Terminated is sticky, so a late report from the handler cannot revive a stopped script.
         /// </summary>
-        private void Handler_StateUpdated(XModemUploadState state)
-        {
-            if (state == XModemUploadState.Uploading)
-            {
-                return;
-            }
-            if (state == XModemUploadState.EOT)
-            {
-                ChangeProgressCallback(this, 100);
-                SetOpState(OpState.Finished);
-                return;
-            }
-            PostMessageCallback(this, state.ToString() + "\n", true);
-            SetOpState(OpState.Terminated);
-        }
-
-        void SetOpState(OpState state)
+        private void SetOpState(OpState state)
         {
             lock (_stateLock)
             {
-                if (_state == OpState.Terminated && state != OpState.Terminated) return;
-                _state = state;
+                if (_state != OpState.Terminated)
+                {
+                    _state = state;
+                }
             }
         }
+        #endregion
     }
 }
