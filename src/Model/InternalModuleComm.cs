@@ -64,9 +64,13 @@ namespace MELSAVEL.CSU3.FCT.Model
                 return false;
             }
 
-            // The data length is read from the reply itself, so the loop below relies on response
-            // holding at least 6 + dataLength bytes.
+            // The data length is read from the reply itself; a reply whose length field counts
+            // more bytes than were received is not ready.
             dataLength = response[5] * 256 + response[4];
+            if (length < 7 + dataLength)
+            {
+                return false;
+            }
 
             /* calculate checksum over the data bytes */
             for (int i = 0; i < dataLength; i++)

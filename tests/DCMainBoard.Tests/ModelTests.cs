@@ -26,6 +26,7 @@ namespace DCMainBoard.Tests
         [InlineData(3, 0x92, 9, false)]   // another message
         [InlineData(8, 0x00, 9, false)]   // bad checksum
         [InlineData(-1, 0, 6, false)]     // shorter than a frame
+        [InlineData(4, 0x05, 9, false)]   // the length field counts more data than came
         public void FanReplyIsReadyOnlyWhenItsFrameChecks(int index, byte value, int length, bool ready)
         {
             var reply = StepTests.Frame(0x32, 0x03, 0x05);

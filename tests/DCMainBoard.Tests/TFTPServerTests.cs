@@ -45,26 +45,21 @@ namespace DCMainBoard.Tests
         }
 
         [Fact]
-        public void ReadRequest_SendsTheFileInBlocks()
+        public void ReadRequest_SendsTheFileInBlocksToEachBoardAsking()
         {
             byte[] content = Enumerable.Range(0, 1300).Select(i => (byte)i).ToArray();
             File.WriteAllBytes(Path.Combine(_rootDir, "MLO"), content);
 
-            Send(_server, Request(1, "MLO"));
-            MemoryStream received = new MemoryStream();
-            int length;
-            do
+            // The second board asks while the first transfer still holds the file open.
+            using (UdpClient second = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
-                IPEndPoint transfer = null;
-                byte[] data = _board.Receive(ref transfer);
-                Assert.Equal(3, Number(data, 0));
-                received.Write(data, 4, data.Length - 4);
-                length = data.Length - 4;
-                Send(transfer, new byte[] { 0, 4, data[2], data[3] });
-            }
-            while (length == 512);
+                second.Client.ReceiveTimeout = 5000;
+                Send(_board, _server, Request(1, "MLO"));
+                Send(second, _server, Request(1, "MLO"));
 
-            Assert.Equal(content, received.ToArray());
+                Assert.Equal(content, Receive(_board));
+                Assert.Equal(content, Receive(second));
+            }
         }
 
         [Fact]
@@ -116,7 +111,29 @@ namespace DCMainBoard.Tests
 
         private void Send(IPEndPoint to, byte[] packet)
         {
-            _board.Send(packet, packet.Length, to);
+            Send(_board, to, packet);
+        }
+
+        private static void Send(UdpClient board, IPEndPoint to, byte[] packet)
+        {
+            board.Send(packet, packet.Length, to);
+        }
+
+        private static byte[] Receive(UdpClient board)
+        {
+            MemoryStream received = new MemoryStream();
+            int length;
+            do
+            {
+                IPEndPoint transfer = null;
+                byte[] data = board.Receive(ref transfer);
+                Assert.Equal(3, Number(data, 0));
+                received.Write(data, 4, data.Length - 4);
+                length = data.Length - 4;
+                Send(board, transfer, new byte[] { 0, 4, data[2], data[3] });
+            }
+            while (length == 512);
+            return received.ToArray();
         }
     }
 }

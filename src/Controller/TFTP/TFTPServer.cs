@@ -123,8 +123,9 @@ namespace MELSAVEL.CSU3.FCT.Controller.TFTP
             {
                 OutputTransferStatus(TFTPState.Init, transfer, "Accepting request from " + client);
                 // The stream is handed to the transfer, which keeps it open after this handler
-                // returns.
-                StartTransfer(transfer, new FileStream(file.FullName, FileMode.Open));
+                // returns. It is opened for reading only, so other boards can read the file at the
+                // same time.
+                StartTransfer(transfer, new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read));
             }
         }
 

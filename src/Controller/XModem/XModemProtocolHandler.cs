@@ -135,7 +135,8 @@ namespace MELSAVEL.CSU3.FCT.Controller.XModem
                     }
                     else if (_ackType == AcknowledgeType.NAK)    // 傳送方有收到非ACK的封包，或格式不正確。NAK
                     {
-                        packet = _packetBuilder.Create(_dataArray, _dataOffset, _payloadSize, _packetNum);
+                        // A NAK for the EOT gets the EOT again, not the last data block.
+                        packet = _isEOT ? _packetBuilder.CreateEOT() : _packetBuilder.Create(_dataArray, _dataOffset, _payloadSize, _packetNum);
                     }
                     else if (_ackType == AcknowledgeType.CAN)
                     {
@@ -187,6 +188,13 @@ namespace MELSAVEL.CSU3.FCT.Controller.XModem
 
         private void _mainThread_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A worker that threw has no result: the upload ends as cancelled.
+            if (e.Error != null)
+            {
+                _isUploading = false;
+                StateUpdated?.Invoke(XModemUploadState.Cancel);
+                return;
+            }
             StateUpdated?.Invoke((XModemUploadState)e.Result);
         }
 

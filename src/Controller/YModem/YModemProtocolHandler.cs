@@ -157,33 +157,41 @@ namespace MELSAVEL.CSU3.FCT.Controller.YModem
 
                 case XModemUploadState.TransmitAndWaitForResponse:      ///  waiting for response
                     {
-                        // An ACK is mapped by the stage of the last packet sent; the stage is
-                        // reset to Silence below, so a second ACK for the same packet is rejected.
-                        if (_stage == YModemStage.PathName &&
+                        // An ACK is mapped by the stage of the last packet sent. An ACK mutes the
+                        // stage before the worker loop is told, and the loop sets the stage for
+                        // the next packet, so a second ACK for the same packet is rejected. A NAK
+                        // or a stray byte leaves the stage as it is.
+                        YModemStage stage = _stage;
+                        if (singleResponseByte == (byte)ControlChars.Acknowledge)
+                        {
+                            _stage = YModemStage.Silence;       // Temporarily mute
+                        }
+
+                        if (stage == YModemStage.PathName &&
                             singleResponseByte == (byte)ControlChars.Acknowledge)
                         {
                             _ackType = AcknowledgeType.ACK_PATHNAME;
                             _uploadState = XModemUploadState.GotResponse;
                         }
-                        else if (_stage == YModemStage.Body &&
+                        else if (stage == YModemStage.Body &&
                                  singleResponseByte == (byte)ControlChars.Acknowledge)
                         {
                             _ackType = AcknowledgeType.ACK_BODY;
                             _uploadState = XModemUploadState.GotResponse;
                         }
-                        else if (_stage == YModemStage.EOF &&
+                        else if (stage == YModemStage.EOF &&
                                  singleResponseByte == (byte)ControlChars.Acknowledge)
                         {
                             _ackType = AcknowledgeType.ACK_EOF;
                             _uploadState = XModemUploadState.GotResponse;
                         }
-                        else if (_stage == YModemStage.EOT &&
+                        else if (stage == YModemStage.EOT &&
                                  singleResponseByte == (byte)ControlChars.Acknowledge)
                         {
                             _ackType = AcknowledgeType.ACK_EOT;
                             _uploadState = XModemUploadState.GotResponse;
                         }
-                        else if (_stage == YModemStage.NullPathName &&
+                        else if (stage == YModemStage.NullPathName &&
                                  singleResponseByte == (byte)ControlChars.Acknowledge)
                         {
                             _ackType = AcknowledgeType.ACK_NULL_PATHNAME;
@@ -215,8 +223,6 @@ namespace MELSAVEL.CSU3.FCT.Controller.YModem
                     }
             }
 
-            // Muted until the worker loop sets the stage for the next packet.
-            _stage = YModemStage.Silence;       // Temporarily mute
             return isResponseValid;
         }
 
@@ -445,9 +451,13 @@ namespace MELSAVEL.CSU3.FCT.Controller.YModem
                         // Active Sleep process, could be improved
                         System.Threading.Thread.Sleep(50);
 
-                        // Sets the stage back to Body or EOF so the next ACK for the resent block
-                        // is recognized; this assumes the NAK was for a body block.
-                        CheckEOF();     // Check the package which is exception
+                        // The stage of the resent packet stays, so the next ACK for it is
+                        // recognized. A header or an EOT is resent as it is; before the first body
+                        // block the body still starts at offset 0 after the header's ACK.
+                        if (_payloadSizeTemp != 0 && (_stage == YModemStage.Body || _stage == YModemStage.EOF))
+                        {
+                            CheckEOF();     // Check the package which is exception
+                        }
                         // If too many times
                         if (++_retryCount >= RETRY_MAX)
                         {
@@ -504,10 +514,15 @@ namespace MELSAVEL.CSU3.FCT.Controller.YModem
 
         void MainThread_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Notifies controller that the current thread is completed.
+            // Notifies controller that the current thread is completed. A worker that threw has
+            // no result: the upload ends as cancelled.
+            if (e.Error != null)
+            {
+                _isUploading = false;
+            }
             if (StateUpdated != null)
             {
-                StateUpdated((XModemUploadState)e.Result);
+                StateUpdated(e.Error != null ? XModemUploadState.Cancel : (XModemUploadState)e.Result);
             }
         }
         #endregion Methods
