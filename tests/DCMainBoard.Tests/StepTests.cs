@@ -92,7 +92,8 @@ namespace DCMainBoard.Tests
             string command = "tftp 0x80000000 " + file + ";"
                 + string.Concat(ranges.Select(r => "nand erase " + r + ";nand write 0x80000000 " + r + ";")) + "\n";
             var board = new StepDriver(Step(type), "\r", "\r\n=> ",
-                command, "link up on port 0\r\nUsing cpsw device\r\nLoading: #\r\ndone\r\nNAND write: OK\r\n=> ");
+                command, "link up on port 0\r\nUsing cpsw device\r\nLoading: #\r\ndone\r\n"
+                + "Erasing at 0x60000 -- 100% complete.\r\nOK\r\nNAND write: OK\r\n=> ");
 
             Assert.Equal(ScriptResult.Finished, board.Run());
             Assert.Equal(new[] { " ", "\r", command }, board.SentText);

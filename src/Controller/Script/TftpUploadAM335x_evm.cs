@@ -21,10 +21,6 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
         /// each stage gets its own full window.
         /// </summary>
         const int WAIT_DOWMLOAD_DONE_HINT = 20000;
-        /// <summary>
-        /// ErasingFlash is never entered by this script's own transitions, so this limit and the
-        /// "100% complete" check are not reached from the normal flow.
-        /// </summary>
         const int WAIT_ERASE_DONE_HINT = 10000;
         const int WAIT_WRITE_DONE_HINT = 10000;
         enum OpState
@@ -196,9 +192,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
                         _timeoutCounter.Stop();
                         _timeoutCounter.Reset();
                         _timeoutCounter.Start();
-                        // After the download, the script goes straight to WriteFlash and skips
-                        // ErasingFlash.
-                        SetOpState(OpState.WriteFlash);
+                        SetOpState(OpState.ErasingFlash);
                     }
                     break;
                 case OpState.ErasingFlash:

@@ -126,8 +126,6 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
                         return ScriptResult.Terminated;
                     }
                     return ScriptResult.NextStep;
-                // No transition leads to ErasingFlash, so this check only matters if that state is
-                // wired in later.
                 case OpState.ErasingFlash:
                     if (_timeoutCounter.ElapsedMilliseconds >= WAIT_ERASE_DONE_HINT)
                     {
@@ -189,8 +187,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
                         _timeoutCounter.Stop();
                         _timeoutCounter.Reset();
                         _timeoutCounter.Start();
-                        // Goes straight to WriteFlash; the erase stage is not part of this flow.
-                        SetOpState(OpState.WriteFlash);
+                        SetOpState(OpState.ErasingFlash);
                     }
                     break;
                 case OpState.ErasingFlash:

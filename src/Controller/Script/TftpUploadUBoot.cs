@@ -233,7 +233,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
                             _timeoutCounter.Stop();
                             _timeoutCounter.Reset();
                             _timeoutCounter.Start();
-                            SetOpState(OpState.WriteFlash);
+                            SetOpState(OpState.ErasingFlash);
                         }
                         break;
                     }

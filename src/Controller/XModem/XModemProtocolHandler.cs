@@ -414,7 +414,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.XModem
             CheckEOF();
             // Example: offset 256 of 300 gives Math.Round(85.33, 1) = 85.3, which becomes 85 after
             // the int cast.
-            int progress = (int)Math.Round((double)(_dataOffset * 100) / _dataArray.Length, 1);
+            int progress = (int)Math.Round((double)(_dataOffset * 100L) / _dataArray.Length, 1);
             ProgressChanged?.Invoke(progress);
 
             return true;

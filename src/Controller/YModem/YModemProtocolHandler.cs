@@ -337,7 +337,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.YModem
 
             CheckEOF();
             // Progress counts bytes acknowledged before this block: 1024 of 2500 is 41.
-            int progressValue = (int)Math.Round((_dataOffset * 100) / (double)_dataArray.Length, 1);
+            int progressValue = (int)Math.Round((_dataOffset * 100L) / (double)_dataArray.Length, 1);
             //-------------------------
             // Monitor processing progress
             //-------------------------
