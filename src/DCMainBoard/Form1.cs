@@ -36,7 +36,7 @@ namespace DCMainBoard
 
         #endregion
 
-        #region "Private: Fields2_added"
+        #region "Private: Paths, Board Flags and Scripts"
 
         private string _folderPath;
         private string _logFolderPath;
@@ -443,7 +443,7 @@ namespace DCMainBoard
 
         #region "Private: Methods"
 
-        #region Methods1
+        #region Construction
         public Form1()
         {
             InitializeComponent();
@@ -558,7 +558,7 @@ namespace DCMainBoard
         }
         #endregion
 
-        #region Methods2
+        #region Run Helpers
         /// <summary>
         /// ProgressBar.Value throws when set outside Minimum..Maximum (0..100 by default), so
         /// scripts must report 0–100.
@@ -657,7 +657,7 @@ namespace DCMainBoard
         }
         #endregion
 
-        #region Methods3
+        #region Test Items and Procedures
         //***************************** Test Item Methods ***************************//
         private void InitializeDCMTestItem()
         {
