@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Diagnostics;
-using MELSAVEL.CSU3.FCT.Interface;
 using MELSAVEL.CSU3.FCT.Model;
 
 namespace MELSAVEL.CSU3.FCT.Controller.Script

@@ -38,6 +38,3 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
         void Stop();
     }
 }
-
-// Six scripts name this namespace in a using; it holds nothing.
-namespace MELSAVEL.CSU3.FCT.Interface { }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Diagnostics;
-using MELSAVEL.CSU3.FCT.Interface;
 using MELSAVEL.CSU3.FCT.Model;
 
 namespace MELSAVEL.CSU3.FCT.Controller.Script

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using System.Diagnostics;
 using System.IO;
-using MELSAVEL.CSU3.FCT.Interface;
 using MELSAVEL.CSU3.FCT.Model;
 
 namespace MELSAVEL.CSU3.FCT.Controller.Script
