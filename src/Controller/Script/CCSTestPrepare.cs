@@ -73,7 +73,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
                 case OpState.Wait4ChangeDirHint:
                     // This literal matches WAIT_SYS_PROMPT_HINT; if one changes, the other must
                     // change too.
-                    if (this._timeoutCounter.ElapsedMilliseconds < 5000L)
+                    if (this._timeoutCounter.ElapsedMilliseconds < WAIT_SYS_PROMPT_HINT)
                     {
                         return ScriptResult.NextStep;
                     }
@@ -89,7 +89,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
                 case OpState.Wait4KillAllOtherProcessHint:
                     // The wait for the process-stop reply uses the same 5 s limit as the prompt
                     // wait.
-                    if (this._timeoutCounter.ElapsedMilliseconds < 5000L)
+                    if (this._timeoutCounter.ElapsedMilliseconds < WAIT_SYS_PROMPT_HINT)
                     {
                         return ScriptResult.NextStep;
                     }

@@ -41,7 +41,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
         }
         public void Initialize()
         {
-            this._state = CHAdeMOBoardTest.OpState.Initialization;
+            this._state = OpState.Initialization;
             this._hintString = "";
             this._getFailHint = false;
             this._selfTestCmdIndex = 0;
@@ -52,11 +52,11 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
         /// </summary>
         private void SendSelfTestCommand()
         {
-            byte[] array = new byte[1];
-            if (this._selfTestCmdIndex < Encoding.ASCII.GetBytes(CHAdeMOBoardTest.CHAdeMO_SELF_TEST_CMD).Length)
+            byte[] commandByte = new byte[1];
+            if (this._selfTestCmdIndex < Encoding.ASCII.GetBytes(CHAdeMO_SELF_TEST_CMD).Length)
             {
-                array[0] = Encoding.ASCII.GetBytes(CHAdeMOBoardTest.CHAdeMO_SELF_TEST_CMD)[this._selfTestCmdIndex];
-                this.TransmitDataCallback(this, array);
+                commandByte[0] = Encoding.ASCII.GetBytes(CHAdeMO_SELF_TEST_CMD)[this._selfTestCmdIndex];
+                this.TransmitDataCallback(this, commandByte);
             }
         }
         public void PushReceivedData(byte[] dataArray)
@@ -75,39 +75,39 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
             }
             switch (this._state)
             {
-                case CHAdeMOBoardTest.OpState.Initialization:
+                case OpState.Initialization:
                     this._timeoutCounter.Stop();
                     this._timeoutCounter.Reset();
                     this._timeoutCounter.Start();
-                    this.SetOpState(CHAdeMOBoardTest.OpState.Wait4PowerUpHint);
+                    this.SetOpState(OpState.Wait4PowerUpHint);
                     return ScriptResult.NextStep;
-                case CHAdeMOBoardTest.OpState.Wait4PowerUpHint:
-                    if (this._timeoutCounter.ElapsedMilliseconds < 10000L)
+                case OpState.Wait4PowerUpHint:
+                    if (this._timeoutCounter.ElapsedMilliseconds < WAIT_POWER_UP_TIMEOUT)
                     {
                         return ScriptResult.NextStep;
                     }
                     this.PostMessageCallback(this, this._state.ToString() + " Timeout\n", true);
                     return ScriptResult.Terminated;
-                case CHAdeMOBoardTest.OpState.DoSelfTest:
+                case OpState.DoSelfTest:
                     this._timeoutCounter.Stop();
                     this._timeoutCounter.Reset();
                     this._timeoutCounter.Start();
-                    this.SetOpState(CHAdeMOBoardTest.OpState.SendingSelfTestCommand);
+                    this.SetOpState(OpState.SendingSelfTestCommand);
                     // Only the first byte, 's', goes out here. Each later byte is sent only after
                     // the previous one is echoed.
                     this.SendSelfTestCommand();
                     return ScriptResult.NextStep;
-                case CHAdeMOBoardTest.OpState.SendingSelfTestCommand:
+                case OpState.SendingSelfTestCommand:
                     // Three seconds cover echoing the whole command. Any missed echo stalls the
                     // step until this limit is reached.
-                    if (this._timeoutCounter.ElapsedMilliseconds < 3000L)
+                    if (this._timeoutCounter.ElapsedMilliseconds < WAIT_SENDING_COMMAND)
                     {
                         return ScriptResult.NextStep;
                     }
                     this.PostMessageCallback(this, this._state.ToString() + " Timeout\n", true);
                     return ScriptResult.Terminated;
-                case CHAdeMOBoardTest.OpState.Wait4SelfTestDoneHint:
-                    if (this._timeoutCounter.ElapsedMilliseconds < 20000L)
+                case OpState.Wait4SelfTestDoneHint:
+                    if (this._timeoutCounter.ElapsedMilliseconds < WAIT_SELF_TEST_TIMEOUT)
                     {
                         return ScriptResult.NextStep;
                     }
@@ -116,10 +116,10 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
                     // timeout still returns Terminated either way.
                     if (this._getFailHint)
                     {
-                        this.SetOpState(CHAdeMOBoardTest.OpState.SelfTestFinish);
+                        this.SetOpState(OpState.SelfTestFinish);
                     }
                     return ScriptResult.Terminated;
-                case CHAdeMOBoardTest.OpState.SelfTestFinish:
+                case OpState.SelfTestFinish:
                     this._timeoutCounter.Stop();
                     this._timeoutCounter.Reset();
                     // "Self Test Done" alone does not mean a pass. Any "Fail", "FAIL" or "fail"
@@ -130,16 +130,16 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
                         return ScriptResult.Terminated;
                     }
                     return ScriptResult.Finished;
-                case CHAdeMOBoardTest.OpState.Finished:
+                case OpState.Finished:
                     return ScriptResult.Finished;
-                case CHAdeMOBoardTest.OpState.Terminated:
+                case OpState.Terminated:
                 default:
                     return ScriptResult.Terminated;
             }
         }
         public void Stop()
         {
-            this._state = CHAdeMOBoardTest.OpState.Terminated;
+            this._state = OpState.Terminated;
         }
         private void CheckHintStrings(string text)
         {
@@ -148,37 +148,37 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
             this._hintString += text;
             switch (this._state)
             {
-                case CHAdeMOBoardTest.OpState.Wait4PowerUpHint:
+                case OpState.Wait4PowerUpHint:
                     if (this._hintString.Contains("AP-FIRMWARE VER"))
                     {
-                        this.SetOpState(CHAdeMOBoardTest.OpState.DoSelfTest);
+                        this.SetOpState(OpState.DoSelfTest);
                         return;
                     }
                     break;
-                case CHAdeMOBoardTest.OpState.SendingSelfTestCommand:
+                case OpState.SendingSelfTestCommand:
                     // An echo only counts when it arrives as its own single-character chunk equal
                     // to the expected byte. If several echoes arrive in one chunk, they are not
                     // matched.
-                    if (text.Length == 1 && Encoding.ASCII.GetBytes(text)[0] == Encoding.ASCII.GetBytes(CHAdeMOBoardTest.CHAdeMO_SELF_TEST_CMD)[this._selfTestCmdIndex])
+                    if (text.Length == 1 && Encoding.ASCII.GetBytes(text)[0] == Encoding.ASCII.GetBytes(CHAdeMO_SELF_TEST_CMD)[this._selfTestCmdIndex])
                     {
                         this._selfTestCmdIndex++;
                         this.SendSelfTestCommand();
                         // The trailing '\n' is sent, but its echo is not awaited. For "sft\n"
                         // (length 4), the wait begins once index 3 is reached, after 's', 'f' and
                         // 't' have echoed.
-                        if (this._selfTestCmdIndex >= Encoding.ASCII.GetBytes(CHAdeMOBoardTest.CHAdeMO_SELF_TEST_CMD).Length - 1)
+                        if (this._selfTestCmdIndex >= Encoding.ASCII.GetBytes(CHAdeMO_SELF_TEST_CMD).Length - 1)
                         {
                             // The timer restarts here, so the full 20 s self-test limit starts
                             // once the command has been typed.
                             this._timeoutCounter.Stop();
                             this._timeoutCounter.Reset();
                             this._timeoutCounter.Start();
-                            this.SetOpState(CHAdeMOBoardTest.OpState.Wait4SelfTestDoneHint);
+                            this.SetOpState(OpState.Wait4SelfTestDoneHint);
                             return;
                         }
                     }
                     break;
-                case CHAdeMOBoardTest.OpState.Wait4SelfTestDoneHint:
+                case OpState.Wait4SelfTestDoneHint:
                     // Fail text is remembered and not acted on at once. The test still waits for
                     // "Self Test Done" before it reports.
                     if (this._hintString.Contains("Fail") || this._hintString.Contains("FAIL") || this._hintString.Contains("fail"))
@@ -187,7 +187,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
                     }
                     if (this._hintString.Contains("Self Test Done"))
                     {
-                        this.SetOpState(CHAdeMOBoardTest.OpState.SelfTestFinish);
+                        this.SetOpState(OpState.SelfTestFinish);
                     }
                     break;
             }
@@ -195,9 +195,9 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
             // full buffer for the next state.
             this._hintString = this.KeepLastLineHint(this._hintString);
         }
-        private void SetOpState(CHAdeMOBoardTest.OpState state)
+        private void SetOpState(OpState state)
         {
-            if (this._state != CHAdeMOBoardTest.OpState.Terminated)
+            if (this._state != OpState.Terminated)
             {
                 this._state = state;
             }

@@ -28,7 +28,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
             Finished,
             Terminated
         }
-        private EnterBootloadMode.OpState _state;
+        private OpState _state;
         private string _hintString;
         public EnterBootloadMode()
         {
@@ -40,7 +40,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
         }
         public void Initialize()
         {
-            this._state = EnterBootloadMode.OpState.Idle;
+            this._state = OpState.Idle;
             this._hintString = "";
         }
         public void PushReceivedData(byte[] dataArray)
@@ -61,23 +61,23 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
             }
             switch (this._state)
             {
-                case EnterBootloadMode.OpState.Idle:
+                case OpState.Idle:
                     this._stopwatch.Stop();
                     this._stopwatch.Reset();
                     this._stopwatch.Start();
                     // This message states the 20 s limit, so it must follow
                     // WAIT_STOP_AUTOBOOT_TIMEOUT.
                     this.PostMessageCallback(this, "Waiting for hint 'Press SPACE key 2 times to abort autoboot in 1 seconds' (20 sec timeout)...\n", true);
-                    this._state = EnterBootloadMode.OpState.WaitingStopAutobootHint;
+                    this._state = OpState.WaitingStopAutobootHint;
                     return ScriptResult.NextStep;
-                case EnterBootloadMode.OpState.WaitingStopAutobootHint:
-                    if (this._stopwatch.ElapsedMilliseconds < 20000L)
+                case OpState.WaitingStopAutobootHint:
+                    if (this._stopwatch.ElapsedMilliseconds < WAIT_STOP_AUTOBOOT_TIMEOUT)
                     {
                         return ScriptResult.NextStep;
                     }
                     this.PostMessageCallback(this, this._state.ToString() + " Timeout\n", true);
                     return ScriptResult.Terminated;
-                case EnterBootloadMode.OpState.GotStopAutobootHint:
+                case OpState.GotStopAutobootHint:
                     // Sending happens here on the poll thread, not in the receive handler. The
                     // countdown window is short, so the gap between polls must stay small.
                     this._stopwatch.Stop();
@@ -87,10 +87,10 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
                     // two key presses.
                     this.TransmitDataCallback(this, TerminalCommand.Space());
                     this.TransmitDataCallback(this, TerminalCommand.Space());
-                    this._state = EnterBootloadMode.OpState.WaitingIntoBootloadMode;
+                    this._state = OpState.WaitingIntoBootloadMode;
                     return ScriptResult.NextStep;
-                case EnterBootloadMode.OpState.WaitingIntoBootloadMode:
-                    if (this._stopwatch.ElapsedMilliseconds < 5000L)
+                case OpState.WaitingIntoBootloadMode:
+                    if (this._stopwatch.ElapsedMilliseconds < WAIT_BOOTLOAD_MODE_TIMEOUT)
                     {
                         return ScriptResult.NextStep;
                     }
@@ -98,34 +98,34 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
                     return ScriptResult.Terminated;
                 // The bootloader prompt was seen. One more poll passes through Finished before
                 // Finished is returned.
-                case EnterBootloadMode.OpState.AtBootloadMode:
+                case OpState.AtBootloadMode:
                     this._stopwatch.Stop();
                     this._stopwatch.Reset();
-                    this._state = EnterBootloadMode.OpState.Finished;
+                    this._state = OpState.Finished;
                     return ScriptResult.NextStep;
-                case EnterBootloadMode.OpState.Finished:
+                case OpState.Finished:
                     return ScriptResult.Finished;
-                case EnterBootloadMode.OpState.Terminated:
+                case OpState.Terminated:
                 default:
                     return ScriptResult.Terminated;
             }
         }
         public void Stop()
         {
-            this._state = EnterBootloadMode.OpState.Terminated;
+            this._state = OpState.Terminated;
         }
         private void CheckHintStrings(string text)
         {
             switch (this._state)
             {
-                case EnterBootloadMode.OpState.WaitingIntoBootloadMode:
+                case OpState.WaitingIntoBootloadMode:
                     if (text.Contains("=>"))
                     {
-                        this._state = EnterBootloadMode.OpState.AtBootloadMode;
+                        this._state = OpState.AtBootloadMode;
                         return;
                     }
                     break;
-                case EnterBootloadMode.OpState.WaitingStopAutobootHint:
+                case OpState.WaitingStopAutobootHint:
                     // Either fragment is enough, so a countdown line that arrives in parts still
                     // triggers the spaces.
                     if (text.Contains("abort autoboot") || text.Contains("SPACE key"))
@@ -134,7 +134,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
                         // 5 s prompt wait does not include the gap until the next poll.
                         this._stopwatch.Stop();
                         this._stopwatch.Reset();
-                        this._state = EnterBootloadMode.OpState.GotStopAutobootHint;
+                        this._state = OpState.GotStopAutobootHint;
                     }
                     break;
             }
