@@ -138,11 +138,11 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
                         // Near the start of the buffer, everything before the "%" is taken;
                         // otherwise the three characters are trimmed on the left, so " 7" parses
                         // as 7.
-                        string percenttage = end < 3 ? text.Substring(0, end) : text.Substring(end - 3, 3).TrimStart();
+                        string percentage = end < 3 ? text.Substring(0, end) : text.Substring(end - 3, 3).TrimStart();
                         int val = 0;
                         // Text that does not parse, such as a fragment with letters, is ignored,
                         // and progress is left unchanged.
-                        if (int.TryParse(percenttage,out val))
+                        if (int.TryParse(percentage,out val))
                         {
                             ChangeProgressCallback(this, val);
                         }

@@ -26,8 +26,7 @@ namespace MELSAVEL.CSU3.FCT.Controller.Script
         #region Public Method
         public object[] ToRowValues() 
         {
-            var row = new object[] { Name, Content, AllowExecute };
-            return row;
+            return new object[] { Name, Content, AllowExecute };
         }
         #endregion
         #region Protected Method

@@ -273,13 +273,13 @@ namespace MELSAVEL.CSU3.FCT.Controller.XModem
                 byte data = dataArray[0];
                 if (_uploadState == XModemUploadState.WaitForRequest)
                 {
-                    if (data == (byte)XModem.XModemControlSymbol.NAK || data == (byte)XModemControlSymbol.C)
+                    if (data == (byte)XModemControlSymbol.NAK || data == (byte)XModemControlSymbol.C)
                     {
                         // The constructor always sets a builder, so here NAK or C does not change
                         // the mode.
                         if (_packetBuilder == null)
                         {
-                            XModemMode mode = (data == (byte)XModem.XModemControlSymbol.NAK) ? XModemMode.Normal : XModemMode.CRC;
+                            XModemMode mode = (data == (byte)XModemControlSymbol.NAK) ? XModemMode.Normal : XModemMode.CRC;
                             InitializePacketBuilder(mode);
                         }
                         _ackType = AcknowledgeType.Request;
@@ -290,29 +290,29 @@ namespace MELSAVEL.CSU3.FCT.Controller.XModem
                 {
                     // _isEOF is tested before _isEOT so that the ACK for the last data block leads
                     // to sending EOT.
-                    if (_isEOF == true && data == (byte)XModem.XModemControlSymbol.ACK)
+                    if (_isEOF == true && data == (byte)XModemControlSymbol.ACK)
                     {
                         _ackType = AcknowledgeType.ACK_EOF;
                         _uploadState = XModemUploadState.GotResponse;
                         _isEOF = false;
                     }
-                    else if (_isEOT == true && data == (byte)XModem.XModemControlSymbol.ACK)
+                    else if (_isEOT == true && data == (byte)XModemControlSymbol.ACK)
                     {
                         _ackType = AcknowledgeType.ACK_EOT;
                         _uploadState = XModemUploadState.GotResponse;
                         _isEOT = false;
                     }
-                    else if (data == (byte)XModem.XModemControlSymbol.ACK)
+                    else if (data == (byte)XModemControlSymbol.ACK)
                     {
                         _ackType = AcknowledgeType.ACK_BODY;
                         _uploadState = XModemUploadState.GotResponse;
                     }
-                    else if (data == (byte)XModem.XModemControlSymbol.NAK)
+                    else if (data == (byte)XModemControlSymbol.NAK)
                     {
                         _ackType = AcknowledgeType.NAK;
                         _uploadState = XModemUploadState.GotResponse;
                     }
-                    else if (data == (byte)XModem.XModemControlSymbol.CAN)
+                    else if (data == (byte)XModemControlSymbol.CAN)
                     {
                         _ackType = AcknowledgeType.CAN;
                         _uploadState = XModemUploadState.GotResponse;

@@ -21,11 +21,11 @@ namespace MELSAVEL.CSU3.FCT.Controller.XModem.Mode
             return crcValue;
         }
 
-        private static ushort UpdateCRC16(ushort crcIn, byte bytee)
+        private static ushort UpdateCRC16(ushort crcIn, byte dataByte)
         {
             uint crc = crcIn;
             // Bit 8 is a sentinel. The loop ends once it reaches bit 16, after 8 data bits.
-            uint input = (uint)bytee | 0x100;
+            uint input = (uint)dataByte | 0x100;
 
             do
             {
